@@ -1,11 +1,10 @@
-using Mddso.Common.Data.Composites.ScanCompositeBase;
+using static Mddso.Common.Data.Composites.ScanCompositeBase;
 using Mddso.Common.Data.Repositories;
 using Mddso.Common.Services.Classes;
 using Mddso.Core.Common.Dtos;
 using Mddso.Core.Common.Models;
 using Mddso.Core.Common.Scans;
-using Mddso.Core.Common.Services;
-using jalridex.mdss.core.infrastructure;
+using opswat.mdss.core.infrastructure;
 
 namespace Mddso.Core.Common.Dashboard;
 

@@ -1,4 +1,4 @@
-using Mddso.Common.Data.Composites.ScanCompositeBase;
+using static Mddso.Common.Data.Composites.ScanCompositeBase;
 
 namespace Mddso.Core.Common.Dtos;
 

@@ -4,7 +4,7 @@ using Mddso.Core.Common.Caching;
 using Mddso.Core.Common.Dashboard;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
-using jalridex.mdss.core.infrastructure;
+using opswat.mdss.core.infrastructure;
 
 namespace Mddso.Core.Common.Extensions;
 

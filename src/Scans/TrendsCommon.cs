@@ -1,6 +1,6 @@
 using Mddso.Common.ActivityTracking.Scans;
 using Mddso.Common.Constants;
-using Mddso.Common.Data.Composites.ScanCompositeBase;
+using static Mddso.Common.Data.Composites.ScanCompositeBase;
 
 namespace Mddso.Core.Common.Scans;
 
