@@ -5,7 +5,6 @@ public enum ScanningState
 {
     InProgress,
     Finished,
-    Failed,
 }
 
 public enum ScanType
