@@ -63,6 +63,16 @@ public class DashboardJobTests
         Assert.All(trends, t => Assert.Equal(TimeSpan.FromDays(1), t.PeriodEnd.AddTicks(1) - t.PeriodStart));
         Assert.Equal((5, 1), (trends[0].Critical, trends[0].ScansConsidered));
         Assert.Equal((7, 2), (trends[^1].Critical, trends[^1].ScansConsidered));
+
+        // A zone that sprang forward an hour three hours ago: one hourly bucket edge is a skipped local time.
+        var springHour = DateTime.UtcNow.Date.AddHours(DateTime.UtcNow.Hour - 3);
+        var springForward = TimeZoneInfo.CreateCustomTimeZone("spring-forward", TimeSpan.Zero, "spring-forward", "standard", "daylight",
+            [TimeZoneInfo.AdjustmentRule.CreateAdjustmentRule(DateTime.MinValue.Date, DateTime.MaxValue.Date, TimeSpan.FromHours(1),
+                TimeZoneInfo.TransitionTime.CreateFixedDateRule(new DateTime(1, 1, 1, springHour.Hour, 0, 0), springHour.Month, springHour.Day),
+                TimeZoneInfo.TransitionTime.CreateFixedDateRule(new DateTime(1, 1, 1), springHour.Month % 12 + 1, 28))]);
+        var oneDay = host.Get<IDashboardResponseBuilder>().BuildTrends(payload.TrendScanPoints, DashboardWindow.OneDay, springForward);
+        Assert.Equal(24, oneDay.Count);
+        Assert.Equal(TimeSpan.FromHours(23), oneDay[^1].PeriodEnd.AddTicks(1) - oneDay[0].PeriodStart);
     }
 
     private static DashboardHost SeedRiskyRepositories()

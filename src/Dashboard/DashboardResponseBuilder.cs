@@ -351,7 +351,7 @@ public sealed class DashboardResponseBuilder : IDashboardResponseBuilder
 			? nowLocal.Date.AddHours(nowLocal.Hour + 1)
 			: nowLocal.Date.AddDays(1);
 
-		var anchoredEndUtc = TimeZoneInfo.ConvertTimeToUtc(lastBucketEndLocal, timeZone);
+		var anchoredEndUtc = new DateTimeOffset(lastBucketEndLocal, timeZone.GetUtcOffset(lastBucketEndLocal)).UtcDateTime;
 
 		var (bucketSize, totalBuckets, firstBucketDuration) = ResolveTrendBucketing(window);
 
@@ -370,7 +370,8 @@ public sealed class DashboardResponseBuilder : IDashboardResponseBuilder
 		for (var i = totalBuckets - 1; i >= 0; i--)
 		{
 			// Bucket edges are computed in local time and converted afterwards, so a daily bucket
-			// that spans a DST change lasts 23 or 25 real hours.
+			// that spans a DST change lasts 23 or 25 real hours. An edge in a skipped hour takes the
+			// offset from before the change, so an hourly bucket on that hour lasts none.
 			var periodEndLocal = lastBucketEndLocal.Add(-bucketSize * i);
 			// Only the oldest bucket uses firstBucketDuration. For fixed windows it equals
 			// bucketSize * totalBuckets (OneDay: 24 × 1h = 1 day), so every bucket has the same
@@ -380,8 +381,8 @@ public sealed class DashboardResponseBuilder : IDashboardResponseBuilder
 				? lastBucketEndLocal.Add(-firstBucketDuration)
 				: periodEndLocal.Add(-bucketSize);
 
-			var periodEnd = TimeZoneInfo.ConvertTimeToUtc(periodEndLocal, timeZone);
-			var periodStart = TimeZoneInfo.ConvertTimeToUtc(periodStartLocal, timeZone);
+			var periodEnd = new DateTimeOffset(periodEndLocal, timeZone.GetUtcOffset(periodEndLocal)).UtcDateTime;
+			var periodStart = new DateTimeOffset(periodStartLocal, timeZone.GetUtcOffset(periodStartLocal)).UtcDateTime;
 
 			var consideredScans = new List<DashboardTrendScanPoint>();
 			foreach (var (key, scansForTarget) in grouped)
