@@ -144,13 +144,9 @@ public sealed class DashboardResponseBuilder : IDashboardResponseBuilder
 		return [.. TrendsCommon
 			.GroupScansByRepoKey(scans)
 			.Where(g => g.Value.Count >= 2)
-			.Select(g =>
-			{
-				// Indexing [^2] is valid only because the filter above keeps groups with at least
-				// two scans.
-				var sorted = g.Value; // already sorted ascending by StartTime
-				return sorted[^2];
-			})];
+			// Indexing [^2] is valid only because the filter above keeps groups with at least
+			// two scans; each group is already sorted ascending by StartTime.
+			.Select(g => g.Value[^2])];
 	}
 
 	/// <summary>
@@ -162,11 +158,8 @@ public sealed class DashboardResponseBuilder : IDashboardResponseBuilder
 	{
 		return [.. TrendsCommon
 			.GroupScansByRepoKey(scans)
-			.Select(kvp =>
-			{
-				var sorted = kvp.Value; // already sorted ascending by StartTime
-				return sorted[^1];
-			})];
+			// Each group is already sorted ascending by StartTime.
+			.Select(kvp => kvp.Value[^1])];
 	}
 
 	private async Task<int> ResolveTotalConnections(CancellationToken cancellationToken)
@@ -385,7 +378,7 @@ public sealed class DashboardResponseBuilder : IDashboardResponseBuilder
 			var periodStart = new DateTimeOffset(periodStartLocal, timeZone.GetUtcOffset(periodStartLocal)).UtcDateTime;
 
 			var consideredScans = new List<DashboardTrendScanPoint>();
-			foreach (var (key, scansForTarget) in grouped)
+			foreach (var scansForTarget in grouped.Values)
 			{
 				// The lists are ascending by StartTime, so this takes each repository's newest
 				// scan before the bucket end, even if that scan is in an earlier bucket. Carrying
@@ -400,8 +393,8 @@ public sealed class DashboardResponseBuilder : IDashboardResponseBuilder
 
 			trends.Add(new DashboardTrendPeriod
 			{
-				PeriodStart = DateTime.SpecifyKind(periodStart, DateTimeKind.Utc),
-				PeriodEnd = DateTime.SpecifyKind(periodEnd.AddTicks(-1), DateTimeKind.Utc),
+				PeriodStart = periodStart,
+				PeriodEnd = periodEnd.AddTicks(-1),
 				TotalVulnerabilities = consideredScans.Sum(s => s.TotalVulnerabilities),
 				Critical = consideredScans.Sum(s => s.Critical),
 				High = consideredScans.Sum(s => s.High),
@@ -453,8 +446,7 @@ public sealed class DashboardResponseBuilder : IDashboardResponseBuilder
 			span = TimeSpan.FromDays(1);
 		}
 
-		const int targetBuckets = 13;
-		var daysPerBucket = span.TotalDays / targetBuckets;
+		var daysPerBucket = span.TotalDays / AllTimeTargetBuckets;
 		var bucketSize = daysPerBucket switch
 		{
 			< 4   => TimeSpan.FromDays(1),     // <52 days   — daily
@@ -479,9 +471,7 @@ public sealed class DashboardResponseBuilder : IDashboardResponseBuilder
 			totalBuckets = AllTimeTargetBuckets;
 		}
 
-		var firstBucketDuration = span;
-
-		return (bucketSize, totalBuckets, firstBucketDuration);
+		return (bucketSize, totalBuckets, span);
 	}
 
 	internal sealed record PackageRollup(

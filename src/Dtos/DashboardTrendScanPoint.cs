@@ -1,5 +1,3 @@
-using static Mddso.Common.Data.Composites.ScanCompositeBase;
-
 namespace Mddso.Core.Common.Dtos;
 
 /// <summary>
