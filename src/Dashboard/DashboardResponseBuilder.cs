@@ -171,16 +171,16 @@ public sealed class DashboardResponseBuilder : IDashboardResponseBuilder
 	}
 
 	private async Task<PackageRollup> BuildPackageRollup(
-		List<ScanCompositeWithStatistics> latestPerRepo,
+		List<ScanCompositeWithStatistics> latestPerTarget,
 		CancellationToken cancellationToken)
 	{
 		// With no latest scans no package can be relevant, so the repository query is skipped.
-		if (latestPerRepo.Count == 0)
+		if (latestPerTarget.Count == 0)
 		{
 			return new PackageRollup(0, []);
 		}
 
-		var latestScanIds = latestPerRepo.Select(s => s.Id).ToHashSet();
+		var latestScanIds = latestPerTarget.Select(s => s.Id).ToHashSet();
 
 		// Only packages actually linked to a repository and carrying at least
 		// one CVE can matter for either metric below.
@@ -384,10 +384,10 @@ public sealed class DashboardResponseBuilder : IDashboardResponseBuilder
 				// scan before the bucket end, even if that scan is in an earlier bucket. Carrying
 				// values forward keeps the chart gapless. A repository with no scan before
 				// periodEnd adds nothing to that bucket.
-				var scanInPeriod = scansForTarget.LastOrDefault(s => s.StartTime < periodEnd);
-				if (scanInPeriod is not null)
+				var latestScanBeforeEnd = scansForTarget.LastOrDefault(s => s.StartTime < periodEnd);
+				if (latestScanBeforeEnd is not null)
 				{
-					consideredScans.Add(scanInPeriod);
+					consideredScans.Add(latestScanBeforeEnd);
 				}
 			}
 

@@ -29,7 +29,7 @@ public sealed class LatestRepositoryScansProvider : ILatestRepositoryScansProvid
         // An empty connection id is treated like null, so "" means every connection instead of
         // matching no StorageId.
         var storageFilter = string.IsNullOrEmpty(connectionId) ? null : connectionId;
-        var latestScans = await scanAdvancedRepository.GetScansByCustomFiltersWithStatistics(
+        var completedScans = await scanAdvancedRepository.GetScansByCustomFiltersWithStatistics(
             s => s.ScanningState == opswat.mdss.core.infrastructure.ScanningState.Finished
                  && s.ScanType != opswat.mdss.core.infrastructure.ScanType.RealTime
                  && (storageFilter == null || s.StorageId == storageFilter),
@@ -42,6 +42,6 @@ public sealed class LatestRepositoryScansProvider : ILatestRepositoryScansProvid
 
         // Only scans whose workflow id is in this set survive, so the result can be empty even
         // when finished scans exist.
-        return TrendsCommon.FilterToActiveWorkflowScans(latestScans, activeWorkflowIds);
+        return TrendsCommon.FilterToActiveWorkflowScans(completedScans, activeWorkflowIds);
     }
 }
